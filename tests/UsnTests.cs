@@ -31,7 +31,8 @@ namespace Dorrovia.Tests
             var journal = new List<byte>(BitConverter.GetBytes(0x1234L));
             foreach (byte[] record in records)
             {
-                if (BitConverter.ToInt64(record, record[4] == 2 ? 24 : 40) == -1) BitConverter.GetBytes((long)journal.Count - 8).CopyTo(record, record[4] == 2 ? 24 : 40);
+                int usnAt = record[4] == 2 ? 24 : 40;
+                if (BitConverter.ToInt64(record, usnAt) == -1) BitConverter.GetBytes((long)journal.Count - 8).CopyTo(record, usnAt);
                 journal.AddRange(record);
             }
             File.WriteAllBytes(Path.Combine(folder, "journal"), journal.ToArray());
