@@ -13,7 +13,7 @@ public sealed class Collector {
     /// </summary>
     const long Budget = 2147483648L;
     readonly CollectionConfig config; readonly CancellationToken cancel; readonly Action<string> log; readonly Action<int> progress;
-    public string Root; long copiedBytes; int considered; bool moduleIssues; bool sealedCase;
+    public string Root; long copiedBytes; int considered, gameConsidered; bool moduleIssues; bool sealedCase;
     /// <summary>
     /// Once sealedCase is set, nothing more is appended to collection.log, because SHA256SUMS.txt
     /// has already hashed it. Later messages reach only the live log callback.
@@ -61,12 +61,12 @@ public sealed class Collector {
     /// </summary>
     void Event(string folder,string channel) { string name=Shared.SafeName(channel); Command(folder,name+".command.txt","wevtutil.exe","epl",channel,Path.Combine(folder,name+".evtx"),"/q:*[System[TimeCreated[timediff(@SystemTime) <= 604800000]]]","/ow:true"); }
     void Game(string source,string relative,int depth,List<object> inventory) {
-        cancel.ThrowIfCancellationRequested(); if(depth>8||considered>=2000){Note("Game folder depth/file limit reached.");return;} if((File.GetAttributes(source)&FileAttributes.ReparsePoint)!=0){Note("Linked game folder skipped: "+source);return;}
-        // The considered counter is shared with Copy, which also increments it for each .log file.
-        // A copied log therefore counts twice toward the limit of 2,000. Binaries are hashed in
+        cancel.ThrowIfCancellationRequested(); if(depth>8||gameConsidered>=2000){Note("Game folder depth/file limit reached.");return;} if((File.GetAttributes(source)&FileAttributes.ReparsePoint)!=0){Note("Linked game folder skipped: "+source);return;}
+        // The game walk keeps its own count toward the limit of 2,000, so earlier modules do not
+        // use it up; Copy counts each .log file toward the overall limit only. Binaries are hashed in
         // place, not copied, and their length and timestamp are compared again after hashing so
         // that a file modified mid-hash is reported with stable=false.
-        foreach(string f in Directory.EnumerateFiles(source)){cancel.ThrowIfCancellationRequested(); if(++considered>2000){Note("Game folder file limit reached.");return;} string ext=Path.GetExtension(f).ToLowerInvariant();var info=new FileInfo(f);if((info.Attributes&FileAttributes.ReparsePoint)!=0)continue; if(ext==".log")Copy(f,relative+"/"+info.Name,20L*1024*1024); if(ext==".jar"||ext==".dll"||ext==".exe"){ if(info.Length>100L*1024*1024)Note("Large binary not hashed: "+f);else{try{string at=info.LastWriteTimeUtc.ToString("o");long len=info.Length;string hash=Shared.Hash(f);info.Refresh();inventory.Add(new {path=f,sha256=hash,bytes=len,lastWriteUtc=at,stable=info.Length==len&&info.LastWriteTimeUtc.ToString("o")==at});}catch(Exception x){Note("Hash unavailable: "+f+" — "+x.Message);}}}}
+        foreach(string f in Directory.EnumerateFiles(source)){cancel.ThrowIfCancellationRequested(); if(++gameConsidered>2000){Note("Game folder file limit reached.");return;} string ext=Path.GetExtension(f).ToLowerInvariant();var info=new FileInfo(f);if((info.Attributes&FileAttributes.ReparsePoint)!=0)continue; if(ext==".log")Copy(f,relative+"/"+info.Name,20L*1024*1024); if(ext==".jar"||ext==".dll"||ext==".exe"){ if(info.Length>100L*1024*1024)Note("Large binary not hashed: "+f);else{try{string at=info.LastWriteTimeUtc.ToString("o");long len=info.Length;string hash=Shared.Hash(f);info.Refresh();inventory.Add(new {path=f,sha256=hash,bytes=len,lastWriteUtc=at,stable=info.Length==len&&info.LastWriteTimeUtc.ToString("o")==at});}catch(Exception x){Note("Hash unavailable: "+f+" — "+x.Message);}}}}
         // These folder names are skipped by name only, compared case-insensitively. A failure in
         // one subfolder is noted and the walk continues, but cancellation always propagates.
         foreach(string dir in Directory.EnumerateDirectories(source)){cancel.ThrowIfCancellationRequested();string name=Path.GetFileName(dir);if(new[]{"saves","screenshots","backups","assets","libraries",".git","node_modules"}.Contains(name.ToLowerInvariant()))continue;try{Game(dir,relative+"/"+name,depth+1,inventory);}catch(OperationCanceledException){throw;} catch(Exception x){Note("Folder unavailable: "+dir+" — "+x.Message);}}

@@ -56,6 +56,17 @@ namespace Dorrovia.Tests
         }
 
         [Fact]
+        public void TheGameFolderLimitIsNotUsedUpByEarlierModules()
+        {
+            string folder = Program.NewFolder();
+            for (int i = 0; i < 2000; i++) Program.Write(folder, "Prefetch/TOOL" + i + ".pf", "prefetch");
+            Program.Write(folder, "game/latest.log", "started");
+            string root = Program.Collect(folder, new[] { "prefetch", "game" }, Path.Combine(folder, "game"));
+            Assert.Equal("completed", Program.Status(Program.Manifest(root), "game"));
+            Assert.Equal("started", File.ReadAllText(Path.Combine(root, "game", "logs", "latest.log")));
+        }
+
+        [Fact]
         public void AnUnknownModuleFailsWithoutACaseFolder()
         {
             string folder = Program.NewFolder(), stderr;
